@@ -1,0 +1,4 @@
+namespace HookLib
+{
+    public delegate void HookEventHandler(object sender, HookEventArgs e);
+}

@@ -1,0 +1,40 @@
+using BraleLix.ViewModels;
+using ShareCode.Mvvm.Communication;
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Markup;
+
+namespace BraleLix
+{
+    /// <summary>
+    /// AllowListWindow.xaml 的互動邏輯
+    /// </summary>
+    partial class AllowListWindow : Customs.PerMonitorDpiWindow
+    {
+        public AllowListWindow()
+        {
+            var app = (Application.Current as App);
+            app.Resolution.CurrentResourceChanged += (sender, e) =>
+            {
+                Dispatcher.Invoke(() => { UpdateDefaultStyle(); UpdateWindowSize(); });
+            };
+            Language = XmlLanguage.GetLanguage(app.Language.CurrentResourceKey);
+
+            var viewModel = new AllowListWindowViewModel();
+            DataContext = viewModel;
+            viewModel.WindowChange += (sender, e) =>
+            {
+                Dispatcher.Invoke(() =>
+                {
+                    if (e.Type == WindowChangeType.Close)
+                    {
+                        Close();
+                    }
+                });
+            };
+
+            InitializeComponent();
+        }
+    }
+}
