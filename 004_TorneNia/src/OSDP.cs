@@ -49,6 +49,40 @@ namespace TorneNia
         public const int RESULT_NOT_SUPPORTED_COMMAND = 5;
         public const int RESULT_NO_SUCH_PROFILE = 6;
 
+        public enum OSDPFeature : ushort
+        {
+            Null = 0,
+            GamePlus = FEATURE_GAMEPLUS,
+        }
+
+        public enum OSDPCommand : ushort
+        {
+            Null = 0,
+            ReadSettings = COMMAND_SETTINGS_INITIAL,
+            ReadProfile = COMMAND_PROFILE_READ,
+            WriteProfile = COMMAND_PROFILE_WRITE,
+            EnableProfile = COMMAND_PROFILE_EXECUTE,
+            GetIdList = COMMAND_PROFILEID_ENUM,
+            SetIdList = COMMAND_PROFILEID_CHANGE,
+        }
+
+        public enum OSDPDirection : byte
+        {
+            Request = DIRECTION_REQUEST,
+            Reply = DIRECTION_REPLY,
+        }
+
+        public enum OSDPResult
+        {
+            Success = RESULT_DONE,
+            InvalidSignature = RESULT_INVALID_SIGNATURE,
+            InvalidDirection = RESULT_INVALID_DIRECTION,
+            NotSupportedVersion = RESULT_NOT_SUPPORTED_VERSION,
+            NotSupportedFeature = RESULT_NOT_SUPPORTED_FEATURE,
+            NotSupportedCommand = RESULT_NOT_SUPPORTED_COMMAND,
+            NoSuchProfile = RESULT_NO_SUCH_PROFILE,
+        }
+
         [Serializable]
         [StructLayout(LayoutKind.Explicit)]
         public struct OSDPHeader
