@@ -639,6 +639,8 @@ namespace HookLib
             catch (Exception exc){ TracingManager.WriteLine(System.Diagnostics.TraceLevel.Warning, exc); }
             return false;
         }
+        public bool Load<InputType>(InputType input, out bool isUnicode) => Load(this, input, out isUnicode);
+
         public static bool Load<InputType>(HookAccessAllowList list, InputType input, out bool isUnicode)
         {
             isUnicode = false;

@@ -190,7 +190,16 @@ namespace HookLib
                     // Swaps in the service process handle from the reply. The SafeWaitHandle owns
                     // that handle (ownsHandle true), so closing the event closes it too. The event
                     // becomes signalled when the service process ends.
-                    _terminatedEvent.SafeWaitHandle = new SafeWaitHandle(reply.ServiceProcessHandle, true);
+                    if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                        _terminatedEvent.SafeWaitHandle = new SafeWaitHandle(reply.ServiceProcessHandle, true);
+                    else
+                    {
+                        // Off Windows the handle made in the service's process cannot be waited on:
+                        // the event is set when the service process found by its id ends.
+                        var service = Process.GetProcessById((int)reply.ProcessId);
+                        service.Exited += (sender, e) => _terminatedEvent?.Set();
+                        service.EnableRaisingEvents = true;
+                    }
 
                     // Only bit 0 of ResultAndErrorCode decides success; the error code in the
                     // upper bits is not checked here.
@@ -384,7 +393,7 @@ namespace HookLib
                         request.Write(w);
                         // Blocks until the service has read the whole request, and only then reads
                         // the reply on the same duplex pipe.
-                        pipeClient.WaitForPipeDrain();
+                        if (Environment.OSVersion.Platform == PlatformID.Win32NT) pipeClient.WaitForPipeDrain(); else pipeClient.Flush();
 
                         reply.Read(r);
                         answered = true;

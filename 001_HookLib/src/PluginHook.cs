@@ -862,7 +862,7 @@ namespace HookLib
                     PipeOptions.Asynchronous,
                     4096, // Inbuffer
                     4096, // Outbuffer
-                    sec);
+                    Environment.OSVersion.Platform == PlatformID.Win32NT ? sec : null);
 
                 _pipeServer.BeginWaitForConnection(new AsyncCallback(HandleConnection), null);
             }
@@ -1030,7 +1030,7 @@ namespace HookLib
                         }
 
                         response.Write(bw);
-                        _pipeServer.WaitForPipeDrain();
+                        if (Environment.OSVersion.Platform == PlatformID.Win32NT) _pipeServer.WaitForPipeDrain(); else _pipeServer.Flush();
                     }
                     catch (Exception ex)
                     {

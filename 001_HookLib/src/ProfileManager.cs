@@ -102,7 +102,7 @@ namespace HookLib
             SecurityIdentifier si = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
             sa.AddAccessRule(new PipeAccessRule(si, PipeAccessRights.ReadWrite, AccessControlType.Allow));
 
-            _pipeServer = new NamedPipeServerStream("\\Local\\ROG_GamePlus_Pipe_" + System.Diagnostics.Process.GetCurrentProcess().SessionId, PipeDirection.InOut, 4, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096, sa);
+            _pipeServer = new NamedPipeServerStream("\\Local\\ELVAVEL_GamePlus_Pipe_" + System.Diagnostics.Process.GetCurrentProcess().SessionId, PipeDirection.InOut, 4, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096, Environment.OSVersion.Platform == PlatformID.Win32NT ? sa : null);
             _pipeServer.BeginWaitForConnection(HandleConnection, null); 
         }
 

@@ -99,7 +99,17 @@ namespace HookLib
 
                                         pm.ProfileChanged += handle;
 
-                                        process.WaitForExit();
+                                        if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                                            process.WaitForExit();
+                                        else
+                                            // Mono's WaitForExit returns at once for a process that
+                                            // is not its child; its Exited event does not.
+                                            using (var exited = new ManualResetEvent(false))
+                                            {
+                                                process.Exited += (sender, e) => exited.Set();
+                                                process.EnableRaisingEvents = true;
+                                                exited.WaitOne();
+                                            }
 
                                         pm.ProfileChanged -= handle;
                                     }

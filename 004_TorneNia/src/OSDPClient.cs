@@ -33,7 +33,7 @@ namespace TorneNia
                 throw new Exception("Failed to send request data");
             }
 
-            if (stream is PipeStream)
+            if (stream is PipeStream && Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
                 (stream as PipeStream).WaitForPipeDrain();
             }

@@ -219,9 +219,9 @@ namespace TorneNia
             if (!osdpCommandHandler.SendReplyData(stream, repHeader, repData))
                 throw new Exception("Failed to send reply data");
 
-            // For a pipe, waits until the client has read the reply; other streams are only
-            // flushed.
-            if (stream is PipeStream pipeStream)
+            // For a pipe on Windows, waits until the client has read the reply; other streams are
+            // only flushed.
+            if (stream is PipeStream pipeStream && Environment.OSVersion.Platform == PlatformID.Win32NT)
                 pipeStream.WaitForPipeDrain();
             else
                 stream.Flush();
