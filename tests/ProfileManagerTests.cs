@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
+using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
+using BraleLix.Models;
 using HookLib;
 using TorneNia;
 using UtilityLib;
@@ -43,26 +45,26 @@ namespace Tests
         }
 
         [Fact]
-        public void ConsoleReadsWritesAndExecutesAProfileOverThePipe()
+        public void ConsoleReadsWritesRunsAndReordersProfilesOverThePipe()
         {
             using (var pm = NewProfileManager())
             {
                 int changed = 0;
                 var changedEvent = new ManualResetEvent(false);
                 pm.ProfileChanged += (sender, e) => { changed++; changedEvent.Set(); };
+                var console = new ProfileManger<GamePlusProfile>(OSDP.FEATURE_GAMEPLUS);
 
-                Call(OSDP.COMMAND_SETTINGS_INITIAL, null, out var reply);
-                var settings = (ProfileSettings<GamePlusProfile>)reply[0];
+                Assert.True(console.GetProfileSettings(out var settings));
                 Assert.Equal(3, settings.Profiles.Count);
                 Assert.Equal(Guid.Empty, settings.ActiveId);
                 Assert.Null(pm.ActivedProfile);
 
-                var profile = (GamePlusProfile)settings.Profiles[settings.IdList[2].Id].Clone();
+                var profile = settings.Profiles[settings.IdList[2].Id];
                 profile.IsCurrentTimeEnabled = true;
                 profile.GroupSize = GamePlusProfile.GROUP_SIZE_MEDIAN;
-                Assert.Equal(OSDP.RESULT_DONE, Call(OSDP.COMMAND_PROFILE_WRITE, profile, out reply).Result);
+                Assert.True(console.SetProfile(profile));
                 Assert.Equal(0, changed);
-                Assert.Equal(OSDP.RESULT_DONE, Call(OSDP.COMMAND_PROFILE_EXECUTE, profile.Id, out reply).Result);
+                Assert.True(console.RunProfile(profile.Id));
 
                 // HookLib saves and raises the event after its reply.
                 Assert.True(changedEvent.WaitOne(5000));
@@ -70,10 +72,25 @@ namespace Tests
                 Assert.True(((GamePlusProfile)pm.ActivedProfile).IsCurrentTimeEnabled);
                 var saved = SettingManager.LoadFromPath(ProfileManager.GamePlusSettings, () => (ProfileSettings<GamePlusProfile>)null);
                 Assert.Equal(profile.Id, saved.ActiveId);
-                Assert.True(saved.Profiles[profile.Id].IsCurrentTimeEnabled);
                 Assert.Equal(GamePlusProfile.GROUP_SIZE_MEDIAN, saved.Profiles[profile.Id].GroupSize);
+                Assert.True(console.GetProfile(profile.Id, out var read));
+                Assert.True(read.IsCurrentTimeEnabled);
 
-                Assert.Equal(OSDP.RESULT_NO_SUCH_PROFILE, Call(OSDP.COMMAND_PROFILE_READ, Guid.NewGuid(), out reply).Result);
+                Assert.True(console.GetProfileIds(out var ids));
+                ids.Reverse();
+                ids[0].Name = "Racing";
+                Assert.True(console.SetProfileIds(ids));
+                Assert.True(console.GetProfileIds(out var reordered));
+                Assert.Equal(ids.Select(i => i.Id + i.Name), reordered.Select(i => i.Id + i.Name));
+            }
+        }
+
+        [Fact]
+        public void AnUnknownProfileIdGivesNoSuchProfile()
+        {
+            using (var pm = NewProfileManager())
+            {
+                Assert.Equal(OSDP.RESULT_NO_SUCH_PROFILE, Call(OSDP.COMMAND_PROFILE_READ, Guid.NewGuid(), out _).Result);
             }
         }
 

@@ -77,7 +77,7 @@ namespace BraleLix
         protected override void OnStartup(StartupEventArgs e)
         {
             UtilityLib.TracingManager.Settings = UtilityLib.SettingManager.Load<UtilityLib.TracingSettings>(TRACING_FILENAME);
-            if (UtilityLib.TracingManager.Settings.Level != UtilityLib.TracingSettings.LogLevel.Off)
+            if (UtilityLib.TracingManager.Settings.Level != System.Diagnostics.TraceLevel.Off)
             {
                 _tracingFile = $"{Assembly.GetExecutingAssembly().GetName().Name}.txt";
                 UtilityLib.TracingManager.Add(_tracingFile, true);
@@ -101,7 +101,7 @@ namespace BraleLix
         protected override void OnExit(ExitEventArgs e)
         {
             // Mirrors the check in OnStartup; _tracingFile is only set when the level is not Off.
-            if (UtilityLib.TracingManager.Settings.Level != UtilityLib.TracingSettings.LogLevel.Off)
+            if (UtilityLib.TracingManager.Settings.Level != System.Diagnostics.TraceLevel.Off)
             {
                 UtilityLib.TracingManager.Flush();
                 UtilityLib.TracingManager.Remove(_tracingFile);
@@ -116,7 +116,7 @@ namespace BraleLix
             {
                 // The first 8 bytes hold a DateTime.ToBinary value. Fewer bytes, a read error or a
                 // future time all count as not accepted.
-                var x = File.ReadAllBytes(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"BRIVERIA\PeltaNor\" + "DisclaimerTime.txt"));
+                var x = File.ReadAllBytes(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"BRIVERIA\ROG GamePlus\" + "DisclaimerTime.txt"));
                 if (x.Length >= 8)
                 {
                     DateTime dt =  DateTime.FromBinary(BitConverter.ToInt64(x, 0));

@@ -1,4 +1,3 @@
-using TorneNia.Messages;
 using System.Windows;
 using System.Windows.Controls;
 

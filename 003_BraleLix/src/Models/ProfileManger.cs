@@ -1,5 +1,5 @@
 using TorneNia;
-using TorneNia.OSDP;
+using static TorneNia.OSDP;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

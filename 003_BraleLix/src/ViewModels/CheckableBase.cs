@@ -11,7 +11,7 @@ namespace BraleLix.ViewModels
         /// is raised once after clearing and again after setting, and only when propName is not
         /// blank.
         /// </summary>
-        protected void CheckArray(string propName, bool[] array, int index)
+        protected void CheckArray(string propName, bool[] array, int index = -1)
         {
             bool hasRaised = false;
 

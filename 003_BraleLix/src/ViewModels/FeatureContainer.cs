@@ -16,6 +16,12 @@ namespace BraleLix.ViewModels
         bool Save(object vm);
 
         bool Restore(object vm);
+
+        IReadOnlyList<object> Consoles { get; }
+
+        object SelectedConsole { get; }
+
+        void ApplyConsole(object vm);
     }
 
     /// <summary>

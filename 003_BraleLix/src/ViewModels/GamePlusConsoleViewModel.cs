@@ -410,7 +410,7 @@ namespace BraleLix.ViewModels
             {
                 var urlProfile = args.Output[0] as URLProfile;
                 // A URL result of type None leaves the profile and preview unchanged.
-                if (urlProfile.WebType != URLProfile.Type.None)
+                if (urlProfile.WebType != URLProfile.WEB_TYPE.None)
                 {
                     Preview.UpdateVideoUrlProfile(urlProfile);
 
