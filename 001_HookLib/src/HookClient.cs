@@ -192,7 +192,7 @@ namespace HookLib
                     // becomes signalled when the service process ends.
                     if (Environment.OSVersion.Platform == PlatformID.Win32NT)
                         _terminatedEvent.SafeWaitHandle = new SafeWaitHandle(reply.ServiceProcessHandle, true);
-                    else
+                    else if (reply.Header.Result)
                     {
                         // Off Windows the handle made in the service's process cannot be waited on:
                         // the event is set when the service process found by its id ends.
@@ -710,7 +710,7 @@ namespace HookLib
             {
                 get
                 {
-                    return (null != AllowListPathBytes) ? Encoding.Unicode.GetString(AllowListPathBytes) : null;
+                    return (null != AllowListPathBytes) ? Encoding.Unicode.GetString(AllowListPathBytes).TrimEnd('\0') : null;
                 }
 
                 set
@@ -730,7 +730,7 @@ namespace HookLib
             {
                 get
                 {
-                    return (null != AllowListPathBytes) ? Encoding.Unicode.GetString(DenyListPathBytes) : null;
+                    return (null != AllowListPathBytes) ? Encoding.Unicode.GetString(DenyListPathBytes).TrimEnd('\0') : null;
                 }
 
                 set
