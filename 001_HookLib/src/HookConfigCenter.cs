@@ -19,8 +19,6 @@ namespace HookLib
         public delegate bool ManagedRequestConfigProc(out byte[] content);
         public delegate bool ManagedNotifyEventProc(UInt32 cmd, UInt32 size, byte[] content);
 
-        const int CONNECT_TIMEOUT = 1000;
-
         readonly string _pipeName;
         readonly ManagedRequestConfigProc _requestConfig;
         readonly ManagedNotifyEventProc _notifyEvent;
@@ -72,15 +70,7 @@ namespace HookLib
                 {
                     try
                     {
-                        using (var pipeClient = new NamedPipeClientStream(".", _pipeName + "_" + threadId, PipeDirection.InOut))
-                        {
-                            pipeClient.Connect(CONNECT_TIMEOUT);
-                            pipeClient.Write(package, 0, package.Length);
-                            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
-                                pipeClient.WaitForPipeDrain();
-                            else
-                                pipeClient.Flush();
-                        }
+                        HookController.Deliver(_pipeName + "_" + threadId, package);
                     }
                     catch (Exception ex)
                     {

@@ -112,7 +112,15 @@ namespace HookLib
         /// </summary>
         public void Update(byte[] package)
         {
-            using (var pipeClient = new NamedPipeClientStream(".", _pipeName, PipeDirection.InOut))
+            Deliver(_pipeName, package);
+        }
+
+        /// <summary>
+        /// Writes one packet on a new connection to the pipe named.
+        /// </summary>
+        internal static void Deliver(string pipeName, byte[] package)
+        {
+            using (var pipeClient = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut))
             {
                 pipeClient.Connect(CONNECT_TIMEOUT);
                 pipeClient.Write(package, 0, package.Length);
