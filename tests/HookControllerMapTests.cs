@@ -70,12 +70,14 @@ namespace Tests
             uint a = StartGame(), b = StartGame();
             _map.Add(a, true, AppInfo("a.exe"), out _);
             _map.Add(b, true, AppInfo("b.exe"), out _);
+            var updateEvent = EventWaitHandle.OpenExisting("Test_AllowListUpdateEvent_" + b);
 
             _map.Check(appInfo => !appInfo.Name.StartsWith("b.exe"));
 
             Assert.True(_map.Find(a));
             Assert.False(_map.Find(b));
             Assert.Equal(new[] { b }, _removed);
+            Assert.True(updateEvent.WaitOne(0));
         }
 
         [Fact]

@@ -92,6 +92,19 @@ namespace Tests
                     Assert.Equal(PluginHook.GAMEPLUS_REPLY_ERRORCODE_CONTROLLER_CREATE_FAILED << 1, resultAndError);
                     Initialize((uint)Process.GetCurrentProcess().Id, "stranger.exe", out resultAndError);
                     Assert.Equal(PluginHook.GAMEPLUS_REPLY_ERRORCODE_NOT_ALLOWED_CONTROLLER << 1, resultAndError);
+
+                    // A config center asks HookConfigCenter's pipe for its configuration.
+                    using (var pipe = new NamedPipeClientStream(".", PluginHook.GAMEPLUS_HOOKCONFIGCENTER_PIPE_NAME + "_" + Process.GetCurrentProcess().SessionId, PipeDirection.InOut))
+                    {
+                        pipe.Connect(5000);
+                        var w = new BinaryWriter(pipe);
+                        w.Write(PluginHook.GAMEPLUS_REQUEST_COMMAND_HOOKCONFIGCENTER_INITIALIZE);
+                        w.Write(0u);
+                        w.Flush();
+                        var r = new BinaryReader(pipe);
+                        Assert.Equal(1u, r.ReadUInt32());
+                        Assert.Equal(profile.ToCenterConfig(0), r.ReadBytes((int)r.ReadUInt32()));
+                    }
                 }
             }
             finally
