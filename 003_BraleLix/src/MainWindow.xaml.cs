@@ -13,6 +13,8 @@ namespace BraleLix
     /// </summary>
     partial class MainWindow : Customs.PerMonitorDpiWindow
     {
+        private bool _isClosing;
+
         public MainWindow()
         {
             var app = (Application.Current as App);
@@ -36,8 +38,10 @@ namespace BraleLix
             {
                 Dispatcher.Invoke(() =>
                 {
-                    if (e.Type == WindowChangeType.Close)
+                    // A window that is already closing is not closed again (WPF throws there).
+                    if (e.Type == WindowChangeType.Close && !_isClosing)
                     {
+                        _isClosing = true;
                         Close();
                     }
                     else if (e.Type == WindowChangeType.Minimize)
@@ -45,6 +49,16 @@ namespace BraleLix
                         WindowState = WindowState.Minimized;
                     }
                 });
+            };
+            // The title-bar X, Alt+F4 and the taskbar close the window without Operation 0; it is
+            // run here, so that the pending save or apply is carried out and the workers stop.
+            Closing += (sender, e) =>
+            {
+                if (!_isClosing)
+                {
+                    _isClosing = true;
+                    viewModel.OperationCommand.Execute((int)VirtualPet.Operations.Close);
+                }
             };
             // The dialog runs synchronously through Invoke, so result and output are set before
             // returning. Unknown window names return null.
