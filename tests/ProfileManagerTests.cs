@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using BraleLix.Models;
@@ -140,6 +141,25 @@ namespace Tests
             Assert.Equal(result, reply.Result);
             Assert.Equal(OSDP.DIRECTION_REPLY, reply.Direction);
             Assert.Equal(7, reply.SerialNo);
+        }
+
+        [Serializable]
+        class NotAnOSDPType
+        {
+            public static bool Built;
+            [OnDeserialized]
+            void OnDeserialized(StreamingContext context) => Built = true;
+        }
+
+        [Fact]
+        public void ServerBuildsNoTypeThatOSDPDoesNotCarry()
+        {
+            var stream = new DuplexStream();
+            new BinaryFormatter().Serialize(stream.Input, new NotAnOSDPType());
+            stream.Input.Position = 0;
+
+            Assert.ThrowsAny<Exception>(() => OSDPServer.Handle(stream, new Dictionary<ushort, IProfileSettingsManager>(), out _));
+            Assert.False(NotAnOSDPType.Built);
         }
     }
 }

@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 using System.IO;
 using System.IO.Pipes;
 using System.Diagnostics;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
 using System.Runtime.InteropServices;
@@ -156,7 +159,7 @@ namespace TorneNia
             var ret = false;
             try
             {
-                var formatter = new BinaryFormatter();
+                var formatter = new BinaryFormatter { Binder = new OSDPBinder() };
                 data = (T)formatter.Deserialize(stream);
                 ret = true;
             }
@@ -166,6 +169,36 @@ namespace TorneNia
                 data = default(T);
             }
             return ret;
+        }
+
+        // Binds only the types that OSDP messages carry: TorneNia's own types and the values and
+        // collections they hold. Any other type in a received stream fails the Recv.
+        private class OSDPBinder : SerializationBinder
+        {
+            private static readonly HashSet<Type> AllowedTypes = new HashSet<Type>
+            {
+                typeof(string), typeof(Guid), typeof(DateTime), typeof(TimeSpan), typeof(Version),
+                typeof(List<>), typeof(Dictionary<,>), typeof(KeyValuePair<,>), typeof(HashSet<>), typeof(ISet<>),
+                EqualityComparer<Guid>.Default.GetType().GetGenericTypeDefinition(),
+                EqualityComparer<object>.Default.GetType().GetGenericTypeDefinition(),
+            };
+
+            private static bool IsAllowed(Type type)
+            {
+                if (type.IsArray)
+                    return IsAllowed(type.GetElementType());
+                if (type.IsGenericType && !type.IsGenericTypeDefinition)
+                    return IsAllowed(type.GetGenericTypeDefinition()) && type.GetGenericArguments().All(IsAllowed);
+                return type.IsPrimitive || type.Assembly == typeof(OSDP).Assembly || AllowedTypes.Contains(type);
+            }
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = Type.GetType(typeName + ", " + assemblyName);
+                if (type == null || !IsAllowed(type))
+                    throw new SerializationException("Type not allowed in an OSDP message: " + typeName);
+                return type;
+            }
         }
     }
 }
