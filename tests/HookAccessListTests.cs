@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Xml.Linq;
 using HookLib;
@@ -62,6 +63,26 @@ namespace Tests
             Assert.ThrowsAny<ArgumentException>(() => new HookAccessItem(HookAccessCondition.Name, " "));
             Assert.ThrowsAny<ArgumentException>(() => new HookAccessItem(HookAccessCondition.Version, version: new Version(1, 0), verOp: Op.Size));
             Assert.ThrowsAny<ArgumentException>(() => new HookAccessItem(HookAccessCondition.Platform));
+        }
+
+        [Fact]
+        public void AppInfoIsReadAndWrittenInItsDeclaredLayout()
+        {
+            var app = App(version: "2.5.1.3", isX64: true, isUWP: false);
+            var declared = new byte[Marshal.SizeOf(app)];
+            var buffer = Marshal.AllocHGlobal(declared.Length);
+            Marshal.StructureToPtr(app, buffer, false);
+            Marshal.Copy(buffer, declared, 0, declared.Length);
+            Marshal.FreeHGlobal(buffer);
+
+            var read = new HookAccessItem.HOOK_APP_INFO_V1();
+            read.Read(new BinaryReader(new MemoryStream(declared)));
+            Assert.Equal(app.Version, read.Version);
+            Assert.True(read.IsX64);
+            Assert.False(read.IsUWP);
+            var written = new MemoryStream();
+            app.Write(new BinaryWriter(written));
+            Assert.Equal(declared, written.ToArray());
         }
 
         [Fact]

@@ -476,13 +476,13 @@ namespace HookLib
                 FolderBytes = r.ReadBytes(MAX_PATH);
                 SignerBytes = r.ReadBytes(SIGNER_SIZE);
                 
+                IsX64       = r.ReadInt32() != 0;
+                IsUWP       = r.ReadInt32() != 0;
+
                 CVersion.Major    = r.ReadInt32();
                 CVersion.Minor    = r.ReadInt32();
                 CVersion.Build    = r.ReadInt32();
                 CVersion.Revision = r.ReadInt32() ;
-
-                IsX64       = r.ReadInt32() != 0;
-                IsUWP       = r.ReadInt32() != 0;
 
                 // The size is checked only after every field has been read, so a mismatch throws
                 // but leaves the fields overwritten.
@@ -500,13 +500,13 @@ namespace HookLib
                 w.Write(FolderBytes, 0, MAX_PATH);
                 w.Write(SignerBytes, 0, SIGNER_SIZE);
 
+                w.Write(IsX64 ? 1 : 0);
+                w.Write(IsUWP ? 1 : 0);
+
                 w.Write(CVersion.Major);
                 w.Write(CVersion.Minor);
                 w.Write(CVersion.Build);
                 w.Write(CVersion.Revision);
-
-                w.Write(IsX64 ? 1 : 0);
-                w.Write(IsUWP ? 1 : 0);
                 if (Size != (uint)Marshal.SizeOf(this))
                 {
                     throw new Exception("Invalid size");

@@ -83,10 +83,10 @@ static class HookedGame
         w.Write(Field(_name, 520));
         w.Write(Field(_folder, 520));
         w.Write(Field("", 1024));
-        foreach (var part in new[] { v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0) })
-            w.Write(part);
         w.Write(Environment.Is64BitProcess ? 1 : 0);
         w.Write(0);
+        foreach (var part in new[] { v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0) })
+            w.Write(part);
 
         var reply = Send(Initialize, info.ToArray());
         if (reply.Length >= 128)
