@@ -150,6 +150,12 @@ namespace Tests
             Assert.False(list.Load(path + ".missing", out _));
             Assert.False(list.IsLoaded);
             Assert.False(list.IsMatch(App("racer.exe")));
+
+            // A file that is no XML fails to load and is left free to be rewritten.
+            File.WriteAllText(path, "not xml");
+            Assert.False(list.Load(path, out _));
+            File.WriteAllText(path, ListWithBadEntries);
+            Assert.True(list.Load(path, out _));
         }
     }
 }

@@ -667,7 +667,9 @@ namespace HookLib
                     if (_reader == null)
                         return false;                    
 
-                    XDocument xd = XDocument.Load(_reader);
+                    XDocument xd;
+                    try { xd = XDocument.Load(_reader); }
+                    catch { if (typeof(String).IsInstanceOfType(input)) _reader.Close(); throw; }
                     // This is read after the document has loaded, because the byte order mark is
                     // detected on the first read. Code page 1200 is UTF-16 little-endian.
                     isUnicode = _reader.CurrentEncoding.CodePage == 1200;
