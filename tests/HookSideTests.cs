@@ -83,9 +83,12 @@ namespace Tests
                 using (var plugin = new PluginHook(profile))
                 {
                     Assert.True(plugin.IsStarted);
+                    uint added = 0;
+                    plugin.HookAdded += (sender, e) => added = e.ProcessId;
 
                     var reply = Initialize((uint)game.Id, "default.exe", out uint resultAndError);
                     Assert.Equal(1u, resultAndError);
+                    Assert.Equal((uint)game.Id, added);
                     Assert.Equal(profile.ToGameConfig(), reply.Take(120));
 
                     Initialize(0x7FFFFFF0u, "stranger.exe", out resultAndError);

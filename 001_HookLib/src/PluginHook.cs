@@ -724,7 +724,7 @@ namespace HookLib
                 });
             });
 
-            _hookControllers = new HookControllerMap(GAMEPLUS_HOOKCONTROLLER_PIPE_NAME, GAMEPLUS_HOOKCONTROLLER_ALLOWLISTUPDATEEVENT_NAME, HookAdded, HookRemoved);
+            _hookControllers = new HookControllerMap(GAMEPLUS_HOOKCONTROLLER_PIPE_NAME, GAMEPLUS_HOOKCONTROLLER_ALLOWLISTUPDATEEVENT_NAME, (sender, e) => HookAdded?.Invoke(sender, e), (sender, e) => HookRemoved?.Invoke(sender, e));
             _hookClient = new HookClient(GAMEPLUS_ID, ALLOWLISTPATH, USERDEFINED_ALLOWLISTPATH, _hookControllers);
             Apply(config);
         }
