@@ -228,6 +228,11 @@ namespace HookLib
                                 // events at the same time.
                                 lock (this)
                                 {
+                                    // Disconnect may have run while this task waited for the lock,
+                                    // and has then released everything.
+                                    if (!IsConnected)
+                                        return;
+
                                     StopWatch();
 
                                     _disconnectEvent.Close();
@@ -245,6 +250,15 @@ namespace HookLib
                             }
                         }
                         );
+                    }
+                    else
+                    {
+                        // A refused connect releases the events, and the service handle with them.
+                        _disconnectEvent.Close();
+                        _disconnectEvent = null;
+
+                        _terminatedEvent.Close();
+                        _terminatedEvent = null;
                     }
                 }
             }
