@@ -56,6 +56,19 @@ namespace Tests
         }
 
         [Fact]
+        public void SettingsWithNoProfilesSaveAndLoad()
+        {
+            var path = TempFile();
+            SettingManager.SaveToPath(path, new ProfileSettings<GamePlusProfile>(0, id => new GamePlusProfile(id)));
+
+            var fallback = new ProfileSettings<GamePlusProfile>(1, id => new GamePlusProfile(id));
+            var loaded = SettingManager.LoadFromPath(path, () => fallback);
+            Assert.NotSame(fallback, loaded);
+            Assert.Empty(loaded.IdList);
+            Assert.Empty(loaded.Profiles);
+        }
+
+        [Fact]
         public void IdListNamingAMissingProfileFallsBackToTheDefault()
         {
             var path = TempFile();

@@ -90,7 +90,9 @@ namespace UtilityLib
         protected List<X> GetList<X>(XmlReader reader, string name)
         {
             // Count must be read before ReadStartElement, because that call moves the reader past
-            // this element's attributes.
+            // this element's attributes. An empty list is written as an empty element, which has
+            // no end element to read.
+            bool isEmpty = reader.IsEmptyElement;
             reader.MoveToAttribute("Count");
             int count = int.Parse(reader.Value);
 
@@ -104,7 +106,8 @@ namespace UtilityLib
                 list.Add((X)serializer.Deserialize(reader));
             }
 
-            reader.ReadEndElement();
+            if (!isEmpty)
+                reader.ReadEndElement();
 
             return list;
         }
