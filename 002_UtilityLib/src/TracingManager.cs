@@ -10,6 +10,7 @@ namespace UtilityLib
     public class TracingManager
     {
         static TracingSettings _settings = null;
+        static readonly object _outputLock = new object();
         static string _folder = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + @"\Tracing";
 
         public static TracingSettings Settings
@@ -153,8 +154,13 @@ namespace UtilityLib
             }
             if (level <= Settings.Level)
             {
-                Trace.Write(string.Format("{0}|{1}|{2}|{3}] ", DateTime.Now.ToString("yyyy/MM/dd-HH:mm:ss.ffff"), level.ToString().ToUpper(), Process.GetCurrentProcess().Id, Thread.CurrentThread.ManagedThreadId));
-                action.Invoke();
+                // The header and its message are written together, so lines of several threads
+                // do not interleave.
+                lock (_outputLock)
+                {
+                    Trace.Write(string.Format("{0}|{1}|{2}|{3}] ", DateTime.Now.ToString("yyyy/MM/dd-HH:mm:ss.ffff"), level.ToString().ToUpper(), Process.GetCurrentProcess().Id, Thread.CurrentThread.ManagedThreadId));
+                    action.Invoke();
+                }
 
                 if (Trace.AutoFlush == false && Settings.AutoFlush == true)
                 {

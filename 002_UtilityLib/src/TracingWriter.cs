@@ -89,7 +89,7 @@ namespace UtilityLib
         {
             lock (_flow)
             {
-                var lines = value.Split('\n');
+                var lines = (value ?? "").Split('\n');
                 int count = 0;
 
                 // Joins the first fragment to the unfinished last line. Write("a\nb") followed by
@@ -117,7 +117,7 @@ namespace UtilityLib
         {
             lock (_flow)
             {
-                var lines = value.Split('\n');
+                var lines = (value ?? "").Split('\n');
                 int count = 0;
 
                 if (!_newLine && _messages.Count > 0)
