@@ -8,6 +8,7 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using BraleLix.Models;
+using BraleLix.ViewModels;
 using HookLib;
 using TorneNia;
 using UtilityLib;
@@ -83,6 +84,29 @@ namespace Tests
                 Assert.True(console.SetProfileIds(ids));
                 Assert.True(console.GetProfileIds(out var reordered));
                 Assert.Equal(ids.Select(i => i.Id + i.Name), reordered.Select(i => i.Id + i.Name));
+            }
+        }
+
+        class ProfileConsole : ProfileConsoleBase<GamePlusProfile>
+        {
+            public ProfileConsole(GamePlusProfile profile) : base(profile) { }
+            protected override void OnSave() { }
+            protected override void OnRestore() { }
+        }
+
+        [Fact]
+        public void SelectingAnotherConsoleAnnouncesSelectedConsole()
+        {
+            using (var pm = NewProfileManager())
+            {
+                var container = new FeatureContainer<GamePlusProfile, ProfileConsole>(OSDP.FEATURE_GAMEPLUS, (p, isActive) => new ProfileConsole(p));
+                var changed = new List<string>();
+                container.PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
+
+                container.SelecteConsole(1);
+
+                Assert.Same(container.Consoles[1], container.SelectedConsole);
+                Assert.Contains("SelectedConsole", changed);
             }
         }
 

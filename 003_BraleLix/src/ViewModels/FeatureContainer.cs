@@ -54,10 +54,10 @@ namespace BraleLix.ViewModels
             get { return _selectedConsole; }
             private set
             {
-                if ((object)_consoles != value)
+                if ((object)_selectedConsole != value)
                 {
                     _selectedConsole = value as VM;
-                    OnPropertyChanged("Console");
+                    OnPropertyChanged("SelectedConsole");
                     OnPropertyChanged("IsActivedConsole");
                 }
             }
