@@ -121,19 +121,20 @@ namespace BraleLix
         private void ProjectInstaller_BeforeUninstall(object sender, InstallEventArgs e)
         {
             // Only processes whose main module path matches this assembly's location are killed,
-            // so same-named programs elsewhere are left running.
+            // so same-named programs elsewhere are left running. A process whose main module
+            // cannot be read (another user's, or of another bitness) is left running too.
             var procName = Assembly.GetExecutingAssembly().GetName().Name;
             foreach (var process in Process.GetProcessesByName(procName))
             {
-                if (string.Compare(process.MainModule.FileName, Assembly.GetExecutingAssembly().Location, true) == 0)
+                try
                 {
-                    try
+                    if (string.Compare(process.MainModule.FileName, Assembly.GetExecutingAssembly().Location, true) == 0)
                     {
                         process.Kill();
                     }
-                    catch
-                    { }
                 }
+                catch
+                { }
             }
         }
 
