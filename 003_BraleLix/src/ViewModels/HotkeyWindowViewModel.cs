@@ -268,27 +268,31 @@ namespace BraleLix.ViewModels
 			// release.
 			if (!IsValidKey(key)) return;
 			var changeKeys = new HashSet<int>();
-			for (var i = 0; i < _isSetting.Length; i++)
+			// The check handlers change the capture state on pool threads under the same lock.
+			lock (_hotkeyCheckedArray)
 			{
-				if (_isSetting[i])
+				for (var i = 0; i < _isSetting.Length; i++)
 				{
-					if (e.IsDown)
+					if (_isSetting[i])
 					{
-						// F4 is skipped while Alt is held, so Alt + F4 still closes the window and
-						// never becomes a captured key. Alt stays in the set, and capture
-						// continues.
-						if (key == 115 && _inputHotkey[i].Contains(18)) continue; // Alt + F4 would close the window
-						_inputHotkey[i].Add(key);
-						// Modifiers stay in the set and keep capture open. The first ending key
-						// pressed completes the slot, and releasing a key before then removes it.
-						if (!_endingkeys.ContainsKey(key)) continue;
-						_isSetting[i] = false;
-						changeKeys.Add(i);
-					}
-					else
-					{
-						// Unset hotkey
-						_inputHotkey[i].Remove(key);
+						if (e.IsDown)
+						{
+							// F4 is skipped while Alt is held, so Alt + F4 still closes the window and
+							// never becomes a captured key. Alt stays in the set, and capture
+							// continues.
+							if (key == 115 && _inputHotkey[i].Contains(18)) continue; // Alt + F4 would close the window
+							_inputHotkey[i].Add(key);
+							// Modifiers stay in the set and keep capture open. The first ending key
+							// pressed completes the slot, and releasing a key before then removes it.
+							if (!_endingkeys.ContainsKey(key)) continue;
+							_isSetting[i] = false;
+							changeKeys.Add(i);
+						}
+						else
+						{
+							// Unset hotkey
+							_inputHotkey[i].Remove(key);
+						}
 					}
 				}
 			}
