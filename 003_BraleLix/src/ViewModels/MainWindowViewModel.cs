@@ -203,7 +203,7 @@ namespace BraleLix.ViewModels
                 }
                 else
                 {
-                    Thread.Sleep(_reinitializingDelay);
+                    await Task.Delay(_reinitializingDelay);
                     if (_reinitializingDelay <= 3000)
                     {
                         _reinitializingDelay += 1000;
