@@ -492,6 +492,7 @@ namespace BraleLix.ViewModels
                     return;
                 }
 
+                OperationData data;
                 lock (_operationDatas)
                 {
                     if (!_operationDatas.ContainsKey(console))
@@ -499,17 +500,18 @@ namespace BraleLix.ViewModels
                         _operationDatas[console] = new OperationData(console, new Thread(OperationThread));
                         _operationDatas[console].Thread.Start(_operationDatas[console]);
                     }
+                    data = _operationDatas[console];
                 }
 
                 // Duplicate requests collapse into one pending slot per console. A pending Save is
                 // upgraded to Apply, because Apply also saves, but a pending Apply is never
                 // downgraded to Save.
-                lock(_operationDatas[console].WaitingLock)
+                lock(data.WaitingLock)
                 {
-                    if (_operationDatas[console].WaitingOperation == OperationType.DoNothing ||
-                        (_operationDatas[console].WaitingOperation == OperationType.Save && type == OperationType.Apply))
+                    if (data.WaitingOperation == OperationType.DoNothing ||
+                        (data.WaitingOperation == OperationType.Save && type == OperationType.Apply))
                     {
-                        _operationDatas[console].WaitingOperation = type;
+                        data.WaitingOperation = type;
                     }
                 }
             }
