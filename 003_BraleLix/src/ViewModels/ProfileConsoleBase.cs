@@ -152,8 +152,14 @@ namespace BraleLix.ViewModels
             lock (this)
             {
                 IsSaving = true;
-                OnSave();
-                IsSaving = false;
+                try
+                {
+                    OnSave();
+                }
+                finally
+                {
+                    IsSaving = false;
+                }
             }
         }
 
@@ -167,8 +173,14 @@ namespace BraleLix.ViewModels
                 // Ignore suppresses Changed while OnRestore writes the loaded values back, so
                 // loading does not count as an edit.
                 Ignore = true;
-                OnRestore();
-                Ignore = false;
+                try
+                {
+                    OnRestore();
+                }
+                finally
+                {
+                    Ignore = false;
+                }
             }
         }
 
