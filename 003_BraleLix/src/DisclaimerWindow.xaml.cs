@@ -17,10 +17,13 @@ namespace BraleLix
             var app = (Application.Current as App);
             // Resolution changes can arrive off the UI thread, so style and size are refreshed
             // through this window's dispatcher.
-            app.Resolution.CurrentResourceChanged += (sender, e) =>
+            EventHandler resolutionChanged = (sender, e) =>
             {
                 Dispatcher.Invoke(() => { UpdateDefaultStyle(); UpdateWindowSize(); });
             };
+            app.Resolution.CurrentResourceChanged += resolutionChanged;
+            // The application outlives this window, so the handler goes when the window closes.
+            Closed += (sender, e) => app.Resolution.CurrentResourceChanged -= resolutionChanged;
             Language = XmlLanguage.GetLanguage(app.Language.CurrentResourceKey);
 
             var viewModel = new DisclaimerWindowViewModel();

@@ -24,10 +24,13 @@ namespace BraleLix
         public URLWindow(string url)
         {
             var app = (Application.Current as App);
-            app.Resolution.CurrentResourceChanged += (sender, e) =>
+            EventHandler resolutionChanged = (sender, e) =>
             {
                 Dispatcher.Invoke(() => { UpdateDefaultStyle(); UpdateWindowSize(); });
             };
+            app.Resolution.CurrentResourceChanged += resolutionChanged;
+            // The application outlives this window, so the handler goes when the window closes.
+            Closed += (sender, e) => app.Resolution.CurrentResourceChanged -= resolutionChanged;
             Language = XmlLanguage.GetLanguage(app.Language.CurrentResourceKey);
 
             var viewModel = new URLWindowViewModel(url);
