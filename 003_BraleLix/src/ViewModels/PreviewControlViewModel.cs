@@ -272,6 +272,9 @@ namespace BraleLix.ViewModels
                 // The cast applies to FontSize alone, e.g. FontSize 14.5 with 3 groups gives 14 *
                 // 3 = 42.
                 int height = (int)FontSize * groupCount;
+                // With no group shown there is no background to draw; a bitmap cannot be 0 high.
+                if (height == 0)
+                    return null;
                 // Transparency runs 0..100 and maps to alpha 0..255, e.g. 50 gives 127 (127.5
                 // truncated).
                 byte bgColorA = (byte)(Console.Profile.BackgroundTransparency / 100.0 * 255);
@@ -289,6 +292,7 @@ namespace BraleLix.ViewModels
                 BitmapImage bitmapImage = new BitmapImage();
                 MemoryStream tempStream = new MemoryStream();
                 bitmap.Save(tempStream, ImageFormat.Png);
+                bitmap.Dispose();
                 bitmapImage.BeginInit();
                 // The stream is rewound after Save; otherwise BitmapImage would read from its end.
                 tempStream.Seek(0, SeekOrigin.Begin);
@@ -324,6 +328,8 @@ namespace BraleLix.ViewModels
             // divided by this factor to turn layout units into bitmap pixels, e.g. at 144 DPI the
             // factor is 0.667 and a 200-unit border becomes a 300-pixel bitmap.
             _factor = 96.0 / GetDeviceCaps(desktop, _LOGPIXELSX);
+            graphics.ReleaseHdc(desktop);
+            graphics.Dispose();
 
             _serializer = new JavaScriptSerializer();
             _serializer.RegisterConverters(new[] { new JsonScriptConverter() });
@@ -896,6 +902,7 @@ namespace BraleLix.ViewModels
             // bitmap above.
             MemoryStream tempStream = new MemoryStream();
             bitmap.Save(tempStream, ImageFormat.Png);
+            bitmap.Dispose();
             bitmapImage.BeginInit();
             tempStream.Seek(0, SeekOrigin.Begin);
             bitmapImage.StreamSource = tempStream;
