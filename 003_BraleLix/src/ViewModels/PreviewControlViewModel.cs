@@ -650,8 +650,12 @@ namespace BraleLix.ViewModels
                             // The event is manual-reset. It must be cleared before the download
                             // starts, or an earlier completion would satisfy the wait at once.
                             _completeEvent.Reset();
-                            _client.DownloadDataCompleted += (sender, e) =>
+                            // Each handler removes itself when its download completes, so none is
+                            // left to run for a later download.
+                            DownloadDataCompletedEventHandler completed = null;
+                            completed = (sender, e) =>
                             {
+                                _client.DownloadDataCompleted -= completed;
                                 canceled = e.Cancelled;
                                 error = e.Error;
                                 if (!canceled && error == null)
@@ -660,6 +664,7 @@ namespace BraleLix.ViewModels
                                 }
                                 _completeEvent.Set();
                             };
+                            _client.DownloadDataCompleted += completed;
                             _client.DownloadDataAsync(new Uri(twitchApiUrl));
 
                             // Index 0 means the download finished and 1 means a newer request
@@ -719,8 +724,11 @@ namespace BraleLix.ViewModels
                                 _client.CancelAsync();
 
                                 // When a newer request superseded this one, the task leaves
-                                // quietly without showing the failure image.
-                                if (canceled || index == 1)
+                                // quietly without showing the failure image. The cancelled
+                                // download is waited for first, so the client is free for the next.
+                                bool superseded = canceled || index == 1;
+                                _completeEvent.WaitOne();
+                                if (superseded)
                                 {
                                     return;
                                 }
@@ -755,8 +763,12 @@ namespace BraleLix.ViewModels
                             BitmapImage image = new BitmapImage();
                             byte[] data = null;
                             _completeEvent.Reset();
-                            _client.DownloadDataCompleted += (sender, e) =>
+                            // Each handler removes itself when its download completes, so none is
+                            // left to run for a later download.
+                            DownloadDataCompletedEventHandler completed = null;
+                            completed = (sender, e) =>
                             {
+                                _client.DownloadDataCompleted -= completed;
                                 canceled = e.Cancelled;
                                 error = e.Error;
                                 if (!canceled && error == null)
@@ -765,6 +777,7 @@ namespace BraleLix.ViewModels
                                 }
                                 _completeEvent.Set();
                             };
+                            _client.DownloadDataCompleted += completed;
                             _client.DownloadDataAsync(new Uri(url));
 
                             int index = WaitHandle.WaitAny(new WaitHandle[] { _completeEvent, _cancelEvent }, 2000);
@@ -792,7 +805,9 @@ namespace BraleLix.ViewModels
                             {
                                 _client.CancelAsync();
 
-                                if (canceled || index == 1)
+                                bool superseded = canceled || index == 1;
+                                _completeEvent.WaitOne();
+                                if (superseded)
                                 {
                                     return;
                                 }
