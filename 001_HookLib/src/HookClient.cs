@@ -167,7 +167,7 @@ namespace HookLib
                 request.Header.Signature = SIGNATURE;
                 request.Header.Service = HOOK_REQUEST_SERVICE_CLIENT;
                 request.Header.Command = HOOK_REQUEST_COMMAND_CONNECT;
-                request.Header.ContentVersion = (UInt16)1;
+                request.Header.ContentVersion = 1;
                 // Must equal the marshalled size of HOOK_REQUEST_CLIENT_INFO_V1, 4 + 4 + 16 + 520
                 // + 520 = 1064 bytes. Otherwise HOOK_REQUEST.Write sends the header without the
                 // client info.
@@ -175,7 +175,7 @@ namespace HookLib
 
                 // FixedSize can be set only after ContentVersion is 1; the HOOK_REQUEST accessors
                 // throw for any other version.
-                request.FixedSize = (UInt32)(request.Header.ContentSize);
+                request.FixedSize = request.Header.ContentSize;
                 request.ProcessId = _processId;
                 request.ClientId = Id;
                 // A list that failed to load is sent as a null path, which goes out as an all-zero
@@ -288,10 +288,10 @@ namespace HookLib
                     request.Header.Signature = SIGNATURE;
                     request.Header.Service = HOOK_REQUEST_SERVICE_CLIENT;
                     request.Header.Command = HOOK_REQUEST_COMMAND_DISCONNECT;
-                    request.Header.ContentVersion = (UInt16)1;
+                    request.Header.ContentVersion = 1;
                     request.Header.ContentSize = (UInt16)Marshal.SizeOf(typeof(HOOK_REQUEST_CLIENT_INFO_V1));
 
-                    request.FixedSize = (UInt32)(request.Header.ContentSize);
+                    request.FixedSize = request.Header.ContentSize;
                     request.ProcessId = _processId;
                     request.ClientId = Id;
                     request.AllowListPath = AllowListPath;
@@ -351,10 +351,10 @@ namespace HookLib
                     request.Header.Signature = SIGNATURE;
                     request.Header.Service = HOOK_REQUEST_SERVICE_CLIENT;
                     request.Header.Command = HOOK_REQUEST_COMMAND_UPDATE_ALLOWLIST;
-                    request.Header.ContentVersion = (UInt16)1;
+                    request.Header.ContentVersion = 1;
                     request.Header.ContentSize = (UInt16)Marshal.SizeOf(typeof(HOOK_REQUEST_CLIENT_INFO_V1));
 
-                    request.FixedSize = (UInt32)(request.Header.ContentSize);
+                    request.FixedSize = request.Header.ContentSize;
                     request.ProcessId = _processId;
                     request.ClientId = Id;
                     request.AllowListPath = AllowListPath;
@@ -535,7 +535,7 @@ namespace HookLib
                     }
                     else
                     {
-                        ResultAndErrorCode &= unchecked((UInt32)(0xFFFFFFFE));
+                        ResultAndErrorCode &= 0xFFFFFFFE;
                     }
                 }
             }

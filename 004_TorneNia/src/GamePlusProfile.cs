@@ -638,17 +638,17 @@ namespace TorneNia
                 // Write hot key combinations.
                 //
                 {
-                    writer.Write((int)Hotkeys.Count);
-                    writer.Write((int)0); // mark Data2 part is same as Data1.
+                    writer.Write(Hotkeys.Count);
+                    writer.Write(0); // mark Data2 part is same as Data1.
 
                     // Each hot key has 4 key slots.
                     foreach (var pair in Hotkeys)
                     {
                         // Write Data1
-                        writer.Write((UInt32)((RepeatSupportedHotkeys.Contains(pair.Key) ? 0x80000000 : 0) | (UInt32)pair.Key));
+                        writer.Write((RepeatSupportedHotkeys.Contains(pair.Key) ? 0x80000000 : 0) | (UInt32)pair.Key);
 
                         // Write Data2
-                        writer.Write((int)pair.Value.Count);
+                        writer.Write(pair.Value.Count);
                         var n = 0;
                         foreach (var key in pair.Value)
                         {
@@ -667,28 +667,28 @@ namespace TorneNia
                 // Write video settings.
                 //
                 {
-                    writer.Write((int)(IsVideoEnabled ? 1 : 0));
-                    writer.Write((uint)viewerCount);
-                    writer.Write((int)VideoWidth);
-                    writer.Write((int)VideoHeight);
-                    writer.Write((int)VideoTransparency);
+                    writer.Write(IsVideoEnabled ? 1 : 0);
+                    writer.Write(viewerCount);
+                    writer.Write(VideoWidth);
+                    writer.Write(VideoHeight);
+                    writer.Write(VideoTransparency);
 
                     if (string.IsNullOrEmpty(VideoUrl))
                     {
-                        writer.Write((int)0);
+                        writer.Write(0);
                     }
                     else
                     {
-                        writer.Write((int)(VideoUrl.Length + 1));
+                        writer.Write(VideoUrl.Length + 1);
                     }
 
-                    writer.Write((long)VideoUrlChangedTime.Ticks);
+                    writer.Write(VideoUrlChangedTime.Ticks);
 
                     if (!string.IsNullOrEmpty(VideoUrl))
                     {
                         // Fill file path to array.
                         var pathBytes = ToByteArray(VideoUrl, (VideoUrl.Length + 1) * 2);
-                        writer.Write((byte[])pathBytes);
+                        writer.Write(pathBytes);
                     }
                 }
 
@@ -709,19 +709,19 @@ namespace TorneNia
                 var fontNameBytes = ToByteArray(FontName, 64);
 
                 // Enabled features.
-                UInt64 enableFlags = (UInt64)((IsFpsCounterEnabled ? (UInt64)1 : 0) | (IsCurrentTimeEnabled ? (UInt64)2 : 0) | (IsTimerEnabled ? (UInt64)4 : 0) | 0 /*IsTimerReverse*/| (IsVideoEnabled ? (UInt64)16 : 0));
-                writer.Write((UInt64)enableFlags);
-                writer.Write((double)DefaultTimer.TotalMilliseconds);
-                writer.Write((long)TimerChangedTime.Ticks);
-                writer.Write((byte[])fontNameBytes);
-                writer.Write((int)FontSize);
-                writer.Write((int)FontColor.ToArgb());
-                writer.Write((int)BackgroundWidth);
-                writer.Write((int)0);
-                writer.Write((int)BackgroundColor.ToArgb());
-                writer.Write((int)BackgroundTransparency);
-                writer.Write((int)BackgroundBorderSize);
-                writer.Write((int)BackgroundBorderColor.ToArgb());
+                UInt64 enableFlags = (IsFpsCounterEnabled ? (UInt64)1 : 0) | (IsCurrentTimeEnabled ? (UInt64)2 : 0) | (IsTimerEnabled ? (UInt64)4 : 0) | 0 /*IsTimerReverse*/| (IsVideoEnabled ? (UInt64)16 : 0);
+                writer.Write(enableFlags);
+                writer.Write(DefaultTimer.TotalMilliseconds);
+                writer.Write(TimerChangedTime.Ticks);
+                writer.Write(fontNameBytes);
+                writer.Write(FontSize);
+                writer.Write(FontColor.ToArgb());
+                writer.Write(BackgroundWidth);
+                writer.Write(0);
+                writer.Write(BackgroundColor.ToArgb());
+                writer.Write(BackgroundTransparency);
+                writer.Write(BackgroundBorderSize);
+                writer.Write(BackgroundBorderColor.ToArgb());
 
                 writer.Flush();
                 data = stream.ToArray();

@@ -54,7 +54,7 @@ namespace BraleLix.ViewModels
             get { return _selectedConsole; }
             private set
             {
-                if ((object)_selectedConsole != value)
+                if (_selectedConsole != value)
                 {
                     _selectedConsole = value as VM;
                     OnPropertyChanged("SelectedConsole");

@@ -281,9 +281,9 @@ namespace BraleLix.ViewModels
                 int width = (int)(double)Application.Current.Resources["PreviewConsoleStackPlaneWith"];
                 var bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb);
                 using (var g = Graphics.FromImage(bitmap))
-                using (var outline = new System.Drawing.Pen(System.Drawing.Color.FromArgb((int)bgColorA, 255, 0, 46), 1))
+                using (var outline = new System.Drawing.Pen(System.Drawing.Color.FromArgb(bgColorA, 255, 0, 46), 1))
                 {
-                    g.Clear(System.Drawing.Color.FromArgb((int)bgColorA, 207, 10, 44));
+                    g.Clear(System.Drawing.Color.FromArgb(bgColorA, 207, 10, 44));
                     // The outline rectangle is one pixel smaller than the bitmap, so its right and
                     // bottom edges stay inside it.
                     g.DrawRectangle(outline, new Rectangle(0, 0, width - 1, height - 1));
