@@ -19,14 +19,14 @@ namespace HookLib
         {
             get
             {
-                return _profileSettingsMangers[(ushort)1].ActivedProfile as IGamePlusConfig;
+                return _profileSettingsMangers[OSDP.FEATURE_GAMEPLUS].ActivedProfile as IGamePlusConfig;
             }
         }
 
         public ProfileManager()
         {
             _profileSettingsMangers = new Dictionary<ushort, IProfileSettingsManager>(); 
-            _profileSettingsMangers[(ushort)1] = new ProfileSettingsManager<GamePlusProfile>(GamePlusSettings, (id) => { return new GamePlusProfile(id); });
+            _profileSettingsMangers[OSDP.FEATURE_GAMEPLUS] = new ProfileSettingsManager<GamePlusProfile>(GamePlusSettings, (id) => { return new GamePlusProfile(id); });
             ListenPipe();
         }
  

@@ -149,8 +149,7 @@ namespace TorneNia
                         break;
 
                     case (ushort)OSDP.OSDPCommand.SetIdList:
-                        var idList = reqData![0] as List<ProfileId>;
-                        ProfileSettings.IdList = idList;
+                        ProfileSettings.IdList = reqData![0] as List<ProfileId>;
                         break;
                 }
             }
@@ -166,7 +165,7 @@ namespace TorneNia
             if (!OSDP.Recv(stream, out OSDP.OSDPHeader reqHeader))
                 throw new Exception("Failed to receive request header");
 
-            if (reqHeader.Signature != 0xFE28)
+            if (reqHeader.Signature != OSDP.SIGNATURE)
             {
                 OSDP.Send(stream, OSDP.OSDPHeader.BuildReplyHeader(reqHeader, (ushort?)OSDP.OSDPResult.InvalidSignature));
                 throw new Exception("Invalid signature");
@@ -177,19 +176,19 @@ namespace TorneNia
                 throw new Exception("Invalid direction");
             }
             // Versions up to and including 0x0100 are accepted; anything newer is refused.
-            if (reqHeader.Version > 0x0100)
+            if (reqHeader.Version > OSDP.VERSION)
             {
                 OSDP.Send(stream, OSDP.OSDPHeader.BuildReplyHeader(reqHeader, (ushort?)OSDP.OSDPResult.NotSupportedVersion));
                 throw new Exception("Not supported version");
             }
             // Valid command codes are 1 to 8; code 0 is Null.
-            if (reqHeader.Command >= 9 || reqHeader.Command == (ushort)OSDP.OSDPCommand.Null)
+            if (reqHeader.Command >= OSDP.COMMAND_END || reqHeader.Command == (ushort)OSDP.OSDPCommand.Null)
             {
                 OSDP.Send(stream, OSDP.OSDPHeader.BuildReplyHeader(reqHeader, (ushort?)OSDP.OSDPResult.NotSupportedCommand));
                 throw new Exception("Not supported command");
             }
             // Only feature code 1 passes this check; code 0 is Null.
-            if (reqHeader.Feature >= 2 || reqHeader.Feature == (ushort)OSDP.OSDPFeature.Null)
+            if (reqHeader.Feature >= OSDP.FEATURE_END || reqHeader.Feature == (ushort)OSDP.OSDPFeature.Null)
             {
                 OSDP.Send(stream, OSDP.OSDPHeader.BuildReplyHeader(reqHeader, (ushort?)OSDP.OSDPResult.NotSupportedFeature));
                 throw new Exception("Not supported feature");

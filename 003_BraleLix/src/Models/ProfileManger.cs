@@ -33,11 +33,10 @@ namespace BraleLix.Models
         public bool GetProfileSettings(out ProfileSettings<P> profileSettings)
         {
             OSDPHeader repHeader;
-            // The second argument selects the operation: 1 settings, 2 one profile, 3 set profile,
-            // 4 run, 5 id list, 6 set id list. Reads always pass true for the fourth argument, and
-            // writes pass isLast. The remaining arguments are the same in every request.
-            OSDPHeader reqHeader = new OSDPHeader(Feature, 1, SerialNo, true, 1, 0,
-                256, 65064);
+            // Reads always pass true for the fourth argument, and writes pass isLast. The remaining
+            // arguments are the same in every request.
+            OSDPHeader reqHeader = new OSDPHeader(Feature, COMMAND_SETTINGS_INITIAL, SerialNo, true,
+                DIRECTION_REQUEST, RESULT_DONE, VERSION, SIGNATURE);
             var reqData = null as object[];
             var repData = null as object[];
             SerialNo++;
@@ -61,8 +60,8 @@ namespace BraleLix.Models
 
         public bool GetProfile(Guid id, out P p)
         {
-            OSDPHeader reqHeader = new OSDPHeader(Feature, 2, SerialNo, true,
-                1, 0, 256, 65064);
+            OSDPHeader reqHeader = new OSDPHeader(Feature, COMMAND_PROFILE_READ, SerialNo, true,
+                DIRECTION_REQUEST, RESULT_DONE, VERSION, SIGNATURE);
             var reqData = new object[] { id };
             var repData = null as object[];
             SerialNo++;
@@ -86,8 +85,8 @@ namespace BraleLix.Models
         /// <param name="isLast"></param>
         public bool SetProfile(P p, bool isLast = true)
         {
-            OSDPHeader reqHeader = new OSDPHeader(Feature, 3, SerialNo, isLast,
-                1, 0, 256, 65064);
+            OSDPHeader reqHeader = new OSDPHeader(Feature, COMMAND_PROFILE_WRITE, SerialNo, isLast,
+                DIRECTION_REQUEST, RESULT_DONE, VERSION, SIGNATURE);
             var reqData = new object[] { p };
             var repData = null as object[];
             SerialNo++;
@@ -106,8 +105,8 @@ namespace BraleLix.Models
 
         public bool RunProfile(Guid id, bool isLast = true)
         {
-            OSDPHeader reqHeader = new OSDPHeader(Feature, 4, SerialNo, isLast,
-                1, 0, 256, 65064);
+            OSDPHeader reqHeader = new OSDPHeader(Feature, COMMAND_PROFILE_EXECUTE, SerialNo, isLast,
+                DIRECTION_REQUEST, RESULT_DONE, VERSION, SIGNATURE);
             var reqData = new object[] { id };
             var repData = null as object[];
             SerialNo++;
@@ -125,8 +124,8 @@ namespace BraleLix.Models
         public bool GetProfileIds(out List<ProfileId> idList)
         {
             OSDPHeader repHeader;
-            OSDPHeader reqHeader = new OSDPHeader(Feature, 5, SerialNo, true,
-                1, 0, 256, 65064);
+            OSDPHeader reqHeader = new OSDPHeader(Feature, COMMAND_PROFILEID_ENUM, SerialNo, true,
+                DIRECTION_REQUEST, RESULT_DONE, VERSION, SIGNATURE);
             var reqData = null as object[];
             var repData = null as object[];
             SerialNo++;
@@ -149,8 +148,8 @@ namespace BraleLix.Models
         public bool SetProfileIds(List<ProfileId> idList, bool isLast = true)
         {
             OSDPHeader repHeader;
-            OSDPHeader reqHeader = new OSDPHeader(Feature, 6, SerialNo, isLast,
-                1, 0, 256, 65064);
+            OSDPHeader reqHeader = new OSDPHeader(Feature, COMMAND_PROFILEID_CHANGE, SerialNo, isLast,
+                DIRECTION_REQUEST, RESULT_DONE, VERSION, SIGNATURE);
             var reqData = new object[] { idList };
             var repData = null as object[];
             SerialNo++;
