@@ -15,7 +15,7 @@ namespace Tests
         public void TheServiceStartsAHookLibThatServesTheConsoleAndEndsWithIt()
         {
             var bin = Path.GetDirectoryName(typeof(ServiceTests).Assembly.Location);
-            var exe = Path.Combine(bin.Replace(Path.Combine("tests", "bin"), Path.Combine("005_ALDATIAService", "bin")), "ALDATIAService.exe");
+            var exe = Path.Combine(bin.Replace(Path.Combine("tests", "bin"), Path.Combine("ALDATIAService", "bin")), "ALDATIAService.exe");
             var lockFile = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             using (var host = Process.Start(new ProcessStartInfo("mono-service", $"-l:{lockFile} \"{exe}\"") { UseShellExecute = false }))
             {
