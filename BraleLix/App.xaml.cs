@@ -1,5 +1,5 @@
 using BraleLix.Models;
-using ShadeCode.Resource;
+using ShareCode.Resource;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,6 +1,6 @@
 using BraleLix.Models;
 using ShareCode.Mvvm.Binding;
-using ShadeCode.Resource;
+using ShareCode.Resource;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;

@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 
-namespace ShadeCode.Resource
+namespace ShareCode.Resource
 {
     /// <summary>
     /// Keeps one dictionary of a kind (language, resolution) merged into the given dictionary,

@@ -1,7 +1,7 @@
 using Microsoft.Win32;
 using System.Windows;
 
-namespace ShadeCode.Resource
+namespace ShareCode.Resource
 {
     /// <summary>
     /// Sizes by the primary screen's resolution: "1k" (up to 1080 lines), "2k" (1440) and "4k"

@@ -2,7 +2,7 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 
-namespace ShadeCode.Resource
+namespace ShareCode.Resource
 {
     /// <summary>
     /// Texts by language; the key is a culture name, the user's own where it is supported.
