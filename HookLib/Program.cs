@@ -88,7 +88,7 @@ namespace HookLib
                                 using (ProfileManager pm = new ProfileManager())
                                 {
                                     var cts = new CancellationTokenSource();
-                                    var card = RunCallerWindow(cts.Token);
+                                    var callerWindow = RunCallerWindow(cts.Token);
 
                                     using (PluginHook plugin = new PluginHook(pm.ActivedProfile))
                                     {  
@@ -114,7 +114,7 @@ namespace HookLib
                                         pm.ProfileChanged -= handle;
                                     }
 
-                                    StopCallerWindow(card, cts);
+                                    StopCallerWindow(callerWindow, cts);
                                 }
                             }
                             catch (Exception ex)

@@ -9,7 +9,7 @@ namespace UtilityLib
 {
     /// <summary>
     /// Text writer that keeps its output as a list of lines for display. Every access to _messages
-    /// is made under the _flow lock.
+    /// is made under the _messagesLock lock.
     /// </summary>
     public class TracingWriter : TextWriter, INotifyPropertyChanged
     {
@@ -31,7 +31,7 @@ namespace UtilityLib
         {
             get 
             {
-                lock (_flow)
+                lock (_messagesLock)
                 {
                     // Returns a copy, so callers can enumerate it while other threads keep
                     // writing.
@@ -87,7 +87,7 @@ namespace UtilityLib
 
         public override void Write(string value)
         {
-            lock (_flow)
+            lock (_messagesLock)
             {
                 var lines = (value ?? "").Split('\n');
                 int count = 0;
@@ -115,7 +115,7 @@ namespace UtilityLib
 
         public override void WriteLine(string value)
         {
-            lock (_flow)
+            lock (_messagesLock)
             {
                 var lines = (value ?? "").Split('\n');
                 int count = 0;
@@ -158,7 +158,7 @@ namespace UtilityLib
         #region Member Variables
 
         
-        readonly object _flow = new object();
+        readonly object _messagesLock = new object();
 
         #endregion Member Variables
 
