@@ -103,12 +103,14 @@ namespace HookLib
                                             process.WaitForExit();
                                         else
                                             // Mono's WaitForExit returns at once for a process that
-                                            // is not its child; its Exited event does not.
+                                            // is not its child; its Exited event does not, but is
+                                            // not raised for one that ended before it was turned on.
                                             using (var exited = new ManualResetEvent(false))
                                             {
                                                 process.Exited += (sender, e) => exited.Set();
                                                 process.EnableRaisingEvents = true;
-                                                exited.WaitOne();
+                                                if (!process.HasExited)
+                                                    exited.WaitOne();
                                             }
 
                                         pm.ProfileChanged -= handle;

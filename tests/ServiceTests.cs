@@ -17,7 +17,11 @@ namespace Tests
             var bin = Path.GetDirectoryName(typeof(ServiceTests).Assembly.Location);
             var exe = Path.Combine(bin.Replace(Path.Combine("tests", "bin"), Path.Combine("ALDATIAService", "bin")), "ALDATIAService.exe");
             var lockFile = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            using (var host = Process.Start(new ProcessStartInfo("mono-service", $"-l:{lockFile} \"{exe}\"") { UseShellExecute = false }))
+            var start = new ProcessStartInfo("mono-service", $"-l:{lockFile} \"{exe}\"") { UseShellExecute = false };
+            // HookLib gets settings of its own, with no active profile left by other tests, so it
+            // does not start the hook side while the service is stopped.
+            start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            using (var host = Process.Start(start))
             {
                 host.WaitForExit();
             }
